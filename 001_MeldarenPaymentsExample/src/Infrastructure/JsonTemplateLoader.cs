@@ -1,0 +1,14 @@
+using System.Text.Json.Nodes;
+
+namespace Meldaren.Payments.Example.Infrastructure;
+
+public sealed partial class JsonTemplateLoader
+{
+    public async Task<JsonObject> LoadAsync(string relativePath, CancellationToken cancellationToken)
+    {
+        var fullPath = Path.Combine(templateRootPath, relativePath);
+        var content = await File.ReadAllTextAsync(fullPath, cancellationToken);
+        return JsonNode.Parse(content) as JsonObject
+            ?? throw new InvalidOperationException($"The template '{relativePath}' is not a valid JSON object.");
+    }
+}

@@ -1,0 +1,16 @@
+/*
+ * Serialized by name; the one member is 1, so zero matches none.
+ */
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace Meldaren.Payments.Example.Models.Payment;
+
+/// <summary>
+/// Known payment providers.
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum PaymentProvider
+{
+    MeldarenPay = 1,
+}
