@@ -4,6 +4,7 @@
 using Meldaren.Payments.Example.Configuration;
 using Meldaren.Payments.Example.Models.Constants;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Options;
 
 namespace Meldaren.Payments.Example.Controllers;
 
@@ -11,6 +12,13 @@ namespace Meldaren.Payments.Example.Controllers;
 [Route("api/config")]
 public sealed partial class ConfigController : ControllerBase
 {
+    public ConfigController(IOptions<PaymentGuideOptions> options)
+    {
+        Options = options.Value.Flow;
+    }
+
+    private FlowDefaults Options { get; }
+
     /// <summary>
     /// The default provider key is a fixed constant and is not read from the options.
     /// </summary>
@@ -22,8 +30,8 @@ public sealed partial class ConfigController : ControllerBase
         MembershipDurationTagKey = Options.MembershipDurationTagKey,
         MembershipDurationFilter = Options.MembershipDurationFilter,
         MembershipTypeTagKey = Options.MembershipTypeTagKey,
-        AutoSetQuoteStartDate = Options.AutoSetQuoteStartDate,
-        QuoteStartDateOffsetDays = Options.QuoteStartDateOffsetDays,
+        AutoSetQuoteStartDate = Options.Pricing.AutoSetStartDate,
+        QuoteStartDateOffsetDays = Options.Pricing.StartDateOffsetDays,
         DefaultProviderKey = PaymentProviderKeys.NuveiV2
     };
 }

@@ -13,7 +13,6 @@ using System.Text.Json.Nodes;
 using System.Web;
 using Meldaren.Payments.Example.Configuration;
 using Meldaren.Payments.Example.Flow;
-using Meldaren.Payments.Example.Logic.Flow;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 
@@ -76,52 +75,5 @@ public sealed partial class ThreeDsController : ControllerBase
                                      """;
 
         return Content(html, "text/html");
-    }
-
-    [HttpPost("/3ds/callback")]
-    public async Task<ActionResult> Callback([FromQuery] Guid challengeId, [FromQuery] string? step, CancellationToken cancellationToken)
-    {
-        // The body is read before the try block, so a failure here is not turned into the 500
-        // response below.
-        var payload = await BuildManualResponseAsync(Request, cancellationToken);
-
-        try
-        {
-            // Completion is awaited before any HTML is produced. Completing removes the challenge,
-            // so posting the form twice fails the second time with a 500.
-            var result = await FlowService.CompleteThreeDsAsync(challengeId, payload, BaseUrl, cancellationToken);
-
-            // Uses the same $$ raw-string form as the challenge page; this page has no
-            // interpolated values.
-            var html = $$"""
-                                         <!DOCTYPE html>
-                                         <html lang="en">
-                                         <head>
-                                             <meta charset="utf-8" />
-                                             <title>3DS Completed</title>
-                                             <style>
-                                                 body { font-family: "Inter", "Segoe UI", system-ui; background: #eef2ff; color: #0f172a; display: flex; align-items: center; justify-content: center; min-height: 100vh; margin: 0; padding: 2rem; }
-                                                 .shell { max-width: 600px; text-align: center; background: rgba(255,255,255,0.96); padding: 2.8rem; border-radius: 24px; box-shadow: 0 24px 50px -24px rgba(30, 64, 175, 0.42); border: 1px solid rgba(37, 99, 235, 0.2); }
-                                                 heading { font-weight: 700; font-size: 1.38rem; margin-bottom: 0.8rem; color: #1d4ed8; }
-                                                 p { line-height: 1.65; color: #1e40af; font-size: 1rem; }
-                                             </style>
-                                         </head>
-                                         <body>
-                                             <div class="shell">
-                                                 <heading>3DS simulation completed</heading>
-                                                 <p>The frictionless response was submitted back to the application. You can close this window and return to the demo experience.</p>
-                                             </div>
-                                         </body>
-                                         </html>
-                                         """;
-
-            return Content(html, "text/html");
-        }
-        catch (Exception ex)
-        {
-            // Errors are answered with status 500 and the exception message as a plain body rather
-            // than a problem document.
-            return StatusCode(StatusCodes.Status500InternalServerError, ex.Message);
-        }
     }
 }

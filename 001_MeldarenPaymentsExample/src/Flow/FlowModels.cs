@@ -1,3 +1,4 @@
+using System.Net;
 using Meldaren.Payments.Example.Infrastructure;
 using Meldaren.Payments.Example.Models.Membership;
 using Meldaren.Payments.Example.Models.Payment;
@@ -8,6 +9,34 @@ namespace Meldaren.Payments.Example.Flow;
 
 public sealed class FlowSnapshotDto
 {
+    /// <summary>
+    /// The first pending challenge is the one shown, with a URL a browser can open.
+    /// </summary>
+    public static FlowSnapshotDto From(FlowState state, string baseUrl, List<ThreeDsChallengeDto> challenges)
+    {
+        var pending = challenges.FirstOrDefault();
+        return new FlowSnapshotDto
+        {
+            State = new FlowStateDto
+            {
+                MemberId = state.PrimaryMemberId,
+                SalesInvoiceIds = state.SalesInvoiceIds.ToArray(),
+                MembershipSelection = state.SelectedMembership!,
+                MembershipOptions = state.MembershipOptions.ToList(),
+                Pricing = state.PricingQuote,
+                MemberAccount = state.MemberAccount
+            },
+            LastPayment = state.LastPaymentResponse,
+            LastWallet = state.LastWalletResponse,
+            PendingChallenge = pending is null ? null : new ChallengeSummaryDto
+            {
+                Step = pending.Step.ToString(),
+                ChallengeId = pending.ChallengeId.ToString(),
+                ChallengeUrl = $"{baseUrl}/3ds/challenge?challengeId={pending.ChallengeId}"
+            }
+        };
+    }
+
     public FlowStateDto State { get; init; } = new();
     public PaymentResponse? LastPayment { get; init; }
     public AddOrVerifyCardResponse? LastWallet { get; init; }
@@ -23,6 +52,7 @@ public sealed class FlowStateDto
     public int? MemberId { get; init; }
     public int[] SalesInvoiceIds { get; init; } = [];
     public MembershipTypeOption MembershipSelection { get; init; }
+    public IReadOnlyList<MembershipTypeOption> MembershipOptions { get; init; } = [];
     public MembershipsPricingResponse? Pricing { get; init; }
     public MemberAccountCreatedResponse? MemberAccount { get; init; }
 }
@@ -41,6 +71,10 @@ public sealed class HostedFieldsClientConfig
     public string? ScriptUrl { get; init; }
     public string? GatewayUrl { get; init; }
 }
+
+public sealed record ThreeDsChallengeDto(Guid ChallengeId, ThreeDsStep Step, string? Reference, string? ChallengeUrl, Dictionary<string, string> BrowserFields);
+
+public sealed record PaymentErrorResponseDto(HttpStatusCode StatusCode, string Message, string? RawResponse, int Step, string Endpoint, string CorrelationId, FlowSnapshotDto State);
 
 public sealed record FlowLogEntry(DateTimeOffset Timestamp, string Level, string Message);
 

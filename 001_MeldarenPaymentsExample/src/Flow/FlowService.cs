@@ -11,7 +11,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using Meldaren.Payments.Example.Configuration;
-using Meldaren.Payments.Example.Models.Configuration;
 using Meldaren.Payments.Example.Models.Membership;
 using Meldaren.Payments.Example.Models.Payment;
 using Meldaren.Payments.Example.Models.Pricing;
@@ -95,6 +94,12 @@ public sealed partial class FlowService
         if (challenge.WalletRequest is null)
         {
             var paymentRequest = challenge.PaymentRequest ?? throw new InvalidOperationException("Payment challenge data is unavailable.");
+            foreach (var method in paymentRequest.PaymentMethods ?? [])
+            {
+                method.ThreeDSecureChallengeReference = challenge.Reference;
+                method.ThreeDSecureChallengeResponse = payload;
+            }
+
             // The host step uses the payment's 3DS action and falls back to the plain payment
             // action; any other step posts to the challenge action.
             var endpoint = challenge.Step == ThreeDsStep.Host
@@ -102,10 +107,18 @@ public sealed partial class FlowService
                 : ResolveHttpEndpoint(paymentRequest.ChallengeAction, "Payment 3DS challenge endpoint");
 
             var result = await SendPaymentAsync(endpoint, paymentRequest, challenge.Step == ThreeDsStep.Host ? 1 : 2, setDefaultRcpCard: false, cancellationToken);
+            if (result.Response is not null)
+            {
+                _state.LastPaymentResponse = result.Response;
+                _state.LastPaymentProviderReference = result.Reference;
+            }
+
             // Success needs a response marked successful and no further challenge; a new challenge
             // is passed back for another round.
             return (result.Response?.Success == true && result.Challenge is null, result.Challenge);
         }
+        challenge.WalletRequest["threeDSecureChallengeReference"] = challenge.Reference;
+        challenge.WalletRequest["threeDSecureChallengeResponse"] = payload;
         var response = await SendWalletRequestAsync(challenge.WalletEndpoint!, challenge.WalletRequest!, challenge.SetDefaultRcpCard, cancellationToken);
         // On the wallet path, a null result means no further challenge, and that is reported as
         // success.

@@ -5,6 +5,8 @@
 using Meldaren.Payments.Example.Models.Membership;
 using Meldaren.Payments.Example.Models.Payment;
 using Meldaren.Payments.Example.Models.Pricing;
+using Meldaren.Payments.Example.Models.Wallet;
+using System.Text.Json.Serialization;
 
 namespace Meldaren.Payments.Example.Flow;
 
@@ -23,6 +25,8 @@ public sealed class FlowState
 
     public string? LastPaymentProviderReference { get; set; }
 
+    public AddOrVerifyCardResponse? LastWalletResponse { get; set; }
+
     public TagGroupValues? MemberTypeTags { get; set; } = null!;
 
     public TagGroupValues? MembershipDurationTags { get; set; } = null!;
@@ -35,13 +39,13 @@ public sealed class FlowState
     /// The lifted comparison is false when the account or its member list is null, so the id is
     /// null unless a member exists; only the first member counts.
     /// </summary>
-    public int? PrimaryMemberId => MemberAccount?.Members?.Count > 0 ? MemberAccount.Members[ 0 ].MemberId : null;
+    public int? PrimaryMemberId => MemberAccount?.MembersCreated?.Count > 0 ? MemberAccount.MembersCreated[ 0 ].MemberId : null;
 
     /// <summary>
-    /// Yields a one-element list when the account carries a sales id, otherwise an empty one.
+    /// Yields the first member's sales invoice ids, otherwise an empty list.
     /// </summary>
-    public IReadOnlyList<int> SalesInvoiceIds => MemberAccount?.SalesId.HasValue == true
-        ? [MemberAccount.SalesId.Value]
+    public IReadOnlyList<int> SalesInvoiceIds => MemberAccount?.MembersCreated?.FirstOrDefault()?.SalesInvoiceIds is { } ids
+        ? ids
         : Array.Empty<int>();
 
     public MembershipTypeOption? SelectedMembership { get; private set; }
@@ -57,6 +61,7 @@ public sealed class TagGroupValues
 {
     public string TagGroupKey { get; set; } = null!;
 
+	[JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
 	public List<TagValue> Values { get; } = [];
 
     /// <summary>

@@ -1,5 +1,5 @@
 /*
- * Two-value enum separating the payment stage from the wallet stage.
+ * Separates the payment's host round and its later challenge rounds from the wallet stage.
  */
 using Meldaren.Payments.Example.Configuration;
 using Meldaren.Payments.Example.Infrastructure;
@@ -9,8 +9,12 @@ using System.Text.Json;
 
 namespace Meldaren.Payments.Example.Flow;
 
+/// <summary>
+/// Tells which step a pending 3-D Secure challenge belongs to.
+/// </summary>
 public enum ThreeDsStep
 {
-    Payment,
-    Wallet,
+    Host = 2,
+    Payment = 0,
+    Wallet = 1
 }

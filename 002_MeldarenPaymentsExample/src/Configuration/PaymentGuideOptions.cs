@@ -1,3 +1,6 @@
+/*
+ * Shapes the configuration for endpoints, authentication, default headers and flow defaults.
+ */
 using System.Collections.Generic;
 using Meldaren.Payments.Example.Models.Payment;
 
@@ -5,6 +8,12 @@ namespace Meldaren.Payments.Example.Configuration;
 
 public sealed class PaymentGuideOptions
 {
+    public const string SectionName = "PaymentGuide";
+
+    /// <summary>
+    /// The top-level sections are created here, so they are non-null even when nothing is bound to
+    /// them.
+    /// </summary>
     public EndpointOptions Endpoints { get; set; } = new();
 
     public AuthenticationOptions Authentication { get; set; } = new();
@@ -77,6 +86,10 @@ public sealed class PricingDefaults
     public int StartDateOffsetDays { get; set; } = 0;
 }
 
+/*
+ * Mutable settings for a payment: a token or card id, card-saving flags, device data, optional 3-D
+ * Secure fields, and nested hosted-field and challenge options.
+ */
 public sealed class PaymentDefaults
 {
     public string? PaymentToken { get; set; }
@@ -100,6 +113,9 @@ public sealed class PaymentDefaults
     public bool ForceFreshHostedToken { get; set; } = true;
 }
 
+/*
+ * Two wallet sample switches, both false unless configuration sets them.
+ */
 public sealed class WalletDefaults
 {
     public bool RunWalletSample { get; set; } = false;

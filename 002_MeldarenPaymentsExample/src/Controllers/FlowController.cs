@@ -1,70 +1,32 @@
+using System.Text.Json;
 using Meldaren.Payments.Example.Flow;
 using Microsoft.AspNetCore.Mvc;
 
 namespace Meldaren.Payments.Example.Controllers;
 
-[ApiController]
-[Route("api/flow")]
-public sealed class FlowController : ControllerBase
+public sealed partial class FlowController : ControllerBase
 {
-    private readonly FlowService _flowService;
+    private static readonly JsonSerializerOptions SerializerOptions = new(JsonSerializerDefaults.Web);
 
-    public FlowController(FlowService flowService)
+    private readonly FlowService _flowService;
+    private readonly FlowState _flowState;
+    private readonly ILogger<FlowController> _logger;
+
+    public FlowController(FlowService flowService, FlowState flowState, ILogger<FlowController> logger)
     {
         _flowService = flowService;
+        _flowState = flowState;
+        _logger = logger;
     }
 
-    [HttpPost("start")]
-    public async Task<ActionResult<FlowSnapshotDto>> StartFlow(CancellationToken cancellationToken)
-    {
-        await _flowService.InitializeAsync(cancellationToken).ConfigureAwait(false);
-        // The snapshot is built after initialization, so it reflects the freshly started flow.
-        return Ok(_flowService.ToDto(BuildBaseUrl()));
-    }
+    private FlowService FlowService => _flowService;
 
-    [HttpGet]
-    public ActionResult<FlowSnapshotDto> GetFlow()
-    {
-        return Ok(_flowService.ToDto(BuildBaseUrl()));
-    }
+    private string BaseUrl => BuildBaseUrl();
 
-    [HttpPost("payment")]
-    public async Task<ActionResult<FlowSnapshotDto>> RunPayment([FromBody] PaymentRequestDto? request, CancellationToken cancellationToken)
-    {
-        // A missing or null body still runs the payment, with an empty request rather than a
-        // rejection.
-        await _flowService.RunPaymentAsync(request ?? new PaymentRequestDto(), BuildBaseUrl(), cancellationToken).ConfigureAwait(false);
-        return Ok(_flowService.ToDto(BuildBaseUrl()));
-    }
-
-    [HttpPost("wallet")]
-    public async Task<ActionResult<FlowSnapshotDto>> RunWallet([FromBody] WalletRequestDto? request, CancellationToken cancellationToken)
-    {
-        await _flowService.RunWalletSampleAsync(request?.PaymentToken, BuildBaseUrl(), cancellationToken).ConfigureAwait(false);
-        return Ok(_flowService.ToDto(BuildBaseUrl()));
-    }
-
-    [HttpPost("three-ds")]
-    public async Task<ActionResult<FlowSnapshotDto>> SubmitThreeDsResponse([FromBody] ManualThreeDsRequest request, CancellationToken cancellationToken)
-    {
-        if (request is null)
-        {
-            return BadRequest("Request body missing.");
-        }
-
-        // Passing null asks for whichever challenge is pending, so this endpoint needs no
-        // challenge id from the caller.
-        var pending = _flowService.GetPendingChallenge(null);
-        if (pending is null)
-        {
-            return BadRequest("No pending 3DS challenge.");
-        }
-
-        // A null response is sent on as an empty string, so the flow service always receives a
-        // non-null value.
-        await _flowService.CompleteThreeDsAsync(pending.Id, request.Response ?? string.Empty, BuildBaseUrl(), cancellationToken).ConfigureAwait(false);
-        return Ok(_flowService.ToDto(BuildBaseUrl()));
-    }
+    /// <summary>
+    /// True while a 3-D Secure challenge is waiting for the browser.
+    /// </summary>
+    private bool HasSelectedChallenge => _flowService.GetPendingChallenge() is not null;
 
     /// <summary>
     /// Includes PathBase so that links built from it still resolve when the app is hosted under a

@@ -8,8 +8,7 @@ using Microsoft.Extensions.Primitives;
 
 namespace Meldaren.Payments.Example.Controllers;
 
-[ApiController]
-public sealed class ThreeDsController : ControllerBase
+public sealed partial class ThreeDsController : ControllerBase
 {
     private readonly FlowService _flowService;
 
@@ -18,36 +17,16 @@ public sealed class ThreeDsController : ControllerBase
         _flowService = flowService;
     }
 
-    [HttpGet("/3ds/challenge")]
-    public ActionResult Challenge([FromQuery] Guid challengeId)
-    {
-        var pending = _flowService.GetPendingChallenge(challengeId);
-        if (pending is null)
-        {
-            return NotFound();
-        }
+    private FlowService FlowService => _flowService;
 
-        var html = new StringBuilder();
-        html.AppendLine("<!doctype html>");
-        html.AppendLine("<html lang=\"en\"><head><meta charset=\"utf-8\"><title>Meldaren 3DS Challenge</title></head><body>");
-        html.AppendLine("<p>Redirecting to your card issuer for authentication...</p>");
-        // Every value placed in the form is HTML-encoded because the challenge URL and fields come
-        // from outside this page.
-        html.Append($"<form id=\"three-ds-form\" method=\"post\" action=\"{WebUtility.HtmlEncode(pending.ChallengeUrl)}\">");
-        foreach (var field in pending.Fields)
-        {
-            html.Append($"<input type=\"hidden\" name=\"{WebUtility.HtmlEncode(field.Key)}\" value=\"{WebUtility.HtmlEncode(field.Value)}\" />");
-        }
+    private string BaseUrl => BuildBaseUrl();
 
-        // Without script the user must press the button; otherwise the form posts itself to the
-        // issuer.
-        html.AppendLine("<noscript><button type=\"submit\">Continue</button></noscript>");
-        html.AppendLine("</form>");
-        html.AppendLine("<script>document.getElementById('three-ds-form').submit();</script>");
-        html.AppendLine("</body></html>");
-
-        return Content(html.ToString(), "text/html", Encoding.UTF8);
-    }
+    /// <summary>
+    /// Page shown when no pending challenge matches the requested id.
+    /// </summary>
+    private static string BuildFallback3DsAcsHtml() =>
+        "<!doctype html><html lang=\"en\"><head><meta charset=\"utf-8\"><title>No 3DS challenge</title></head>" +
+        "<body><p>No 3DS challenge is pending for this id. You can close this window.</p></body></html>";
 
     [HttpPost("/3ds/callback")]
     public async Task<ActionResult> Callback([FromQuery] Guid challengeId, [FromQuery] string? step, CancellationToken cancellationToken)

@@ -1,6 +1,7 @@
 namespace Meldaren.Payments.Example.Infrastructure;
 
 /// <summary>
+/// Target API family for a request.
 /// Each value matches a URL property of EndpointOptions by name.
 /// </summary>
 public enum ApiEndpoint

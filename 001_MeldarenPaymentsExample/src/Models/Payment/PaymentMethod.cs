@@ -5,7 +5,7 @@ namespace Meldaren.Payments.Example.Models.Payment;
 public sealed class PaymentMethod
 {
     [JsonConverter(typeof(JsonStringEnumConverter))]
-    public PaymentProvider PaymentProvider { get; set; } = PaymentProvider.Worldpay;
+    public PaymentProvider PaymentProvider { get; set; } = PaymentProvider.MeldarenPay;
     public decimal Amount { get; set; }
     public bool SaveCardToWallet { get; set; }
     public bool SaveRcpCard { get; set; }

@@ -12,4 +12,7 @@ public sealed class PaymentResponse
     public int? ResponseCode { get; set; }
     public string? ThreeDSecureChallengeUrl { get; set; }
     public Dictionary<string, string>? ThreeDSecureChallengeFields { get; set; }
+
+    [JsonIgnore]
+    public bool Success => ResponseStatus == PaymentResponseStatus.PaymentSuccessful;
 }

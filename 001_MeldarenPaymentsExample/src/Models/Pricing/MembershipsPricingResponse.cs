@@ -8,6 +8,23 @@ public sealed class MembershipsPricingResponse
     public string? PromotionCode { get; set; }
     public PriceOverviewResponse? Overview { get; set; }
     public List<MembershipPricingResponse>? Memberships { get; set; }
+    public BestOptionResponse? BestOption { get; set; }
+}
+
+public sealed class BestOptionResponse
+{
+    public string? Id { get; set; }
+    public ActionUrlsResponse? ActionUrls { get; set; }
+}
+
+/// <summary>
+/// Where the quoted memberships are paid, and where the 3-D Secure rounds of that payment go.
+/// </summary>
+public sealed class ActionUrlsResponse
+{
+    public string? Pay { get; set; }
+    public string? PayThreeDs { get; set; }
+    public string? Challenge { get; set; }
 }
 
 public sealed class PriceOverviewResponse

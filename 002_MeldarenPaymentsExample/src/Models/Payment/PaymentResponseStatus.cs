@@ -1,3 +1,6 @@
+/*
+ * Payment outcomes, written in JSON as member names.
+ */
 using System.Text.Json.Serialization;
 
 namespace Meldaren.Payments.Example.Models.Payment;
@@ -8,6 +11,9 @@ namespace Meldaren.Payments.Example.Models.Payment;
 [JsonConverter(typeof(JsonStringEnumConverter))]
 public enum PaymentResponseStatus
 {
+    /// <summary>
+    /// As the first member it is zero, so an unset status reads as PaymentFailed.
+    /// </summary>
     PaymentFailed = 0,
     /// <summary>
     /// The only status that leads to a 3-D Secure challenge.
