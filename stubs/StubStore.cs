@@ -35,7 +35,6 @@ public sealed class StubStore
     private readonly Dictionary<int, HashSet<int>> _walletCards = new() { [1000] = [] };
     private readonly Dictionary<int, Invoice> _invoices = new() { [5000] = new Invoice(1000, 29.00m) };
     private readonly Dictionary<string, ThreeDsRound> _rounds = [];
-    private readonly Dictionary<int, int> _defaultRcpCards = [];
     private int _nextMemberId = 1001;
     private int _nextInvoiceId = 5001;
     private int _nextMembershipId = 7000;
@@ -315,7 +314,6 @@ public sealed class StubStore
                 throw Fail(HttpStatusCode.NotFound, $"Card {cardId} is not in member {memberId}'s wallet.");
             }
 
-            _defaultRcpCards[memberId] = cardId;
             return new DefaultRcpCardResponse { RcpCardId = cardId.ToString(CultureInfo.InvariantCulture), Verified = true };
         }
     }
