@@ -82,7 +82,10 @@ public sealed class FlowTests
         var (_, snapshot) = await host.PostAsync("api/flow/payment", new { paymentToken = "3ds_visa" });
         Assert.Equal("Host", (string?)snapshot!["pendingChallenge"]!["step"]);
 
-        Assert.Contains("pendingChallenge: true", await host.CompleteChallengeInBrowserAsync());
+        var callback = await host.CompleteChallengeInBrowserAsync();
+        Assert.Contains("pendingChallenge: true", callback);
+        Assert.Contains("postMessage(msg, window.location.origin)", callback);
+        Assert.DoesNotContain("'*'", callback);
         Assert.Equal("Payment", (string?)(await host.GetAsync("api/flow"))["pendingChallenge"]!["step"]);
         Assert.Contains("completed: true", await host.CompleteChallengeInBrowserAsync());
 

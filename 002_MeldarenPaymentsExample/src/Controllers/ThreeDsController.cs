@@ -86,8 +86,8 @@ public sealed partial class ThreeDsController : ControllerBase
         html.AppendLine(" };");
         // The message is posted to both opener and parent so it reaches the waiting page whether
         // the callback runs in a popup or an iframe.
-        html.AppendLine("if (window.opener) { window.opener.postMessage(msg, '*'); }");
-        html.AppendLine("if (window.parent && window.parent !== window) { window.parent.postMessage(msg, '*'); }");
+        html.AppendLine("if (window.opener) { window.opener.postMessage(msg, window.location.origin); }");
+        html.AppendLine("if (window.parent && window.parent !== window) { window.parent.postMessage(msg, window.location.origin); }");
         html.AppendLine("window.close();");
         html.AppendLine("</script>");
         html.AppendLine("</body></html>");
